@@ -6,8 +6,6 @@ using System.Reflection;
 using System.Xml.Serialization;
 using Microsoft.Win32;
 using SharpSetup.Base;
-using SharpSetup.Base.Actions;
-using SharpSetup.Base.Download;
 using SharpSetup.Prerequisites.Base;
 
 namespace DotNetVersion
@@ -47,9 +45,7 @@ namespace DotNetVersion
 		public override void Prepare()
 		{
 			Configuration.Xml.Save(Path.Combine(Configuration.Context.ArchiveDirectory, Configuration.Name + ".sspf"));
-			// File.Copy without overwrite throws if this assembly's file already exists in the
-			// archive directory.
-			File.Copy(Assembly.GetExecutingAssembly().Location, Path.Combine(Configuration.Context.ArchiveDirectory, Path.GetFileName(Assembly.GetExecutingAssembly().Location)));
+			File.Copy(Assembly.GetExecutingAssembly().Location, Path.Combine(Configuration.Context.ArchiveDirectory, Path.GetFileName(Assembly.GetExecutingAssembly().Location)), true);
 		}
 	
 		public override void Download()
@@ -75,7 +71,6 @@ namespace DotNetVersion
 			{
 				// Must start at 0 so that a missing registry key falls into the Required branches.
 				int intVersion = 0;
-                string versionStr = string.Empty; 
 				// Null when the v4 Full key is absent; each case checks for this before reading.
 				RegistryKey installedVersions = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\NET Framework Setup\\NDP\\v4\\Full");
 				PrerequisiteStatus returnValue = new PrerequisiteStatus();
@@ -117,16 +112,9 @@ namespace DotNetVersion
 						break;
 					case DotnetVersion.Net461:
 						if (installedVersions != null)
-						{
 							int.TryParse(installedVersions.GetValue("Release", "0").ToString(), out intVersion);
-                            versionStr = installedVersions.GetValue("Version", string.Empty).ToString();
-                        }
-						Version installedVersion;
-						// Version.TryParse fails on the empty default, so a missing key or
-						// "Version" value counts as not installed. For example, "4.5.51209" is
-						// below 4.6.1 and is Required, while "4.6.01055" parses as 4.6.1055 and
-						// passes.
-						if (!Version.TryParse(versionStr, out installedVersion) || installedVersion < new Version(4, 6, 1))
+						// Release values below 394254, the lowest of 4.6.1, count as not installed.
+						if (intVersion < 394254)
 						{
 							returnValue.Type = PrerequisiteStatusType.Required;
 							returnValue.Description = string.Format(Configuration.GetTranslationOrDefault("Min_Required_Version"), Configuration.GetTranslationOrDefault("dotnet_" + VersionRequired)) + Environment.NewLine + _downloadUrls[DotnetVersion.Net461];
