@@ -127,6 +127,8 @@ namespace DotNetVersion
 						break;
 				}
 
+				if (installedVersions != null)
+					installedVersions.Close();
 				return returnValue;
 			}
 		}
