@@ -89,8 +89,8 @@ namespace DotNetVersion.Tests
 			List<string> expected = new List<string> { "Dotnet_AlreadyInstalled", "Min_Dotnet_Version", "Min_Required_Version" };
 			foreach (DotnetVersion version in Enum.GetValues(typeof(DotnetVersion)))
 				expected.Add("dotnet_" + version);
-			Assert.Equal(expected.Count, prerequisite.TranslatableStrings.Count);
 			IDictionary<string, string> strings = prerequisite.TranslatableStrings;
+			Assert.Equal(expected.Count, strings.Count);
 			Assert.All(expected, key => Assert.Contains(key, strings.Keys));
 		}
 
